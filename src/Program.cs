@@ -1,0 +1,10 @@
+using System;
+using System.Windows;
+namespace Galvebex
+{
+    public static class Program
+    {
+        [STAThread]
+        public static void Main() { new Application().Run(new MainWindow()); }
+    }
+}
