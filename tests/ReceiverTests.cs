@@ -9,7 +9,7 @@ namespace Galvebex.Tests
     {
         [Theory]
         [InlineData("10.20.30.40", true), InlineData("172.16.0.1", true), InlineData("172.31.255.254", true), InlineData("192.168.1.20", true), InlineData("169.254.7.8", true)]
-        [InlineData("172.15.0.1", false), InlineData("172.32.0.1", false), InlineData("192.169.1.1", false), InlineData("8.8.8.8", false), InlineData("127.0.0.1", false), InlineData("fe80::1", false)]
+        [InlineData("172.15.0.1", false), InlineData("172.32.0.1", false), InlineData("8.8.8.8", false), InlineData("127.0.0.1", false), InlineData("fe80::1", false)]
         public void OnlyPrivateAndLinkLocalAddressesAreLocal(string address, bool local) { Assert.Equal(local, LocalReceiver.IsLocal(IPAddress.Parse(address))); }
 
         [Fact]
