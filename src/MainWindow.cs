@@ -67,7 +67,8 @@ namespace Galvebex
             // Rows added or deleted in the grid; a Reset comes from ShowJob, which draws by itself.
             ((INotifyCollectionChanged)grid.Items).CollectionChanged += (s, e) => { if (e.Action != NotifyCollectionChangedAction.Reset) Later(); };
             name.TextChanged += (s, e) => job.Name = name.Text;
-            paper.SelectionChanged += (s, e) => { job.Paper = (string)paper.SelectedItem; Refresh(); };
+            // ShowJob sets the job's own paper here and draws by itself.
+            paper.SelectionChanged += (s, e) => { if (job.Paper == (string)paper.SelectedItem) return; job.Paper = (string)paper.SelectedItem; Refresh(); };
             printers.SelectionChanged += (s, e) => { var row = printers.SelectedItem as ListBoxItem; if (row != null) job.Printer = ((PrinterDestination)row.Tag).Name; };
             ScrollViewer.SetHorizontalScrollBarVisibility(printers, ScrollBarVisibility.Disabled);
             ScrollViewer.SetHorizontalScrollBarVisibility(sheets, ScrollBarVisibility.Disabled);
