@@ -60,11 +60,11 @@ namespace Galvebex {
    double gw=(p.designWidthCm??(mug?20:21))*300/2.54,gh=(p.designHeightCm??(mug?9:29.7))*300/2.54;
     // Written negated so that NaN is rejected too.
     if(!(gw>0)||!(gh>0)||!(gw<=25000)||!(gh<=25000))throw new InvalidDataException("Medidas móviles inválidas.");
-   var sheet=new Rect(0,0,sw,sh);long pixelships=0;var seen=new HashSet<int>();
+   var sheet=new Rect(0,0,sw,sh);long pixels=0;var seen=new HashSet<int>();
    foreach(var s in p.slots.OrderBy(a=>a.index)){
     if(s.index<0||s.index>2||!seen.Add(s.index)||string.IsNullOrEmpty(s.imageJpeg))throw new InvalidDataException("Diseño móvil inválido.");
-    var a=Art.Load(Convert.FromBase64String(s.imageJpeg));var img=a.Image;pixelships+=(long)img.PixelWidth*img.PixelHeight;
-    if(pixelships>32000000)throw new InvalidDataException("El pedido móvil supera el límite de imágenes.");
+    var a=Art.Load(Convert.FromBase64String(s.imageJpeg));var img=a.Image;pixels+=(long)img.PixelWidth*img.PixelHeight;
+    if(pixels>32000000)throw new InvalidDataException("El pedido móvil supera el límite de imágenes.");
     var scale=s.scale??1;if(!(scale>=.04&&scale<=12))throw new InvalidDataException("Escala móvil inválida.");
     double printW=Math.Max(1,Round(img.PixelWidth*scale)),printH=Math.Max(1,Round(img.PixelHeight*scale));
     double x=Round((s.centerDx??(sw/2d))-printW/2),y=Round((s.centerDy??(sh/2d))-printH/2);var dest=new Rect(x,y,printW,printH);
