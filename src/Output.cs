@@ -31,9 +31,9 @@ namespace Galvebex {
         using (var f=File.Create(temp)) {
           // Offsets are indexed by object id, so slot 0 holds the free entry and every open call
           // must come in ascending id order.
-          var w=new List<long>{0};
+          var offsets=new List<long>{0};
           Action<string> put=value=>{var b=System.Text.Encoding.ASCII.GetBytes(value);f.Write(b,0,b.Length);};
-          Action<int> open=id=>{w.Add(f.Position);put(id+" 0 obj\n");};
+          Action<int> open=id=>{offsets.Add(f.Position);put(id+" 0 obj\n");};
           // Sizes convert millimetres to PDF points at 72 per 25.4 mm, so a 210 mm sheet becomes
           // 595.2756. Each page takes three object ids (page, image, contents), so page i uses
           // 3+3i through 5+3i, and /Kids lists those page ids.
@@ -43,7 +43,7 @@ namespace Galvebex {
           for(int i=0;i<pages;i++){int pageId=3+i*3;open(pageId);put("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 "+width+" "+height+"] /Resources << /XObject << /Art "+(pageId+1)+" 0 R >> >> /Contents "+(pageId+2)+" 0 R >>\nendobj\n");var image=Artwork.Raster(job,art,i,300);var jpeg=Jpeg(image);open(pageId+1);put("<< /Type /XObject /Subtype /Image /Width "+image.PixelWidth+" /Height "+image.PixelHeight+" /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length "+jpeg.Length+" >>\nstream\n");f.Write(jpeg,0,jpeg.Length);put("\nendstream\nendobj\n");string content="q "+width+" 0 0 "+height+" 0 0 cm /Art Do Q\n";open(pageId+2);put("<< /Length "+content.Length+" >>\nstream\n"+content+"endstream\nendobj\n");}
           // Each xref entry is a ten-digit byte offset, and /Size counts the free entry plus every
           // object.
-          long start=f.Position; put("xref\n0 "+w.Count+"\n0000000000 65535 f \n"); foreach(var offset in w.Skip(1))put(offset.ToString("0000000000")+" 00000 n \n"); put("trailer\n<< /Size "+w.Count+" /Root 1 0 R >>\nstartxref\n"+start+"\n%%EOF\n");
+          long start=f.Position; put("xref\n0 "+offsets.Count+"\n0000000000 65535 f \n"); foreach(var offset in offsets.Skip(1))put(offset.ToString("0000000000")+" 00000 n \n"); put("trailer\n<< /Size "+offsets.Count+" /Root 1 0 R >>\nstartxref\n"+start+"\n%%EOF\n");
         }
       });
     }
